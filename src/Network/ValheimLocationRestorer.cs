@@ -1,0 +1,833 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using UnityEngine;
+
+#region [Network/RpcProtocol.cs]
+
+namespace ValheimLocationRestorer.Network
+{
+    /// <summary>
+    /// One page of the location list as the client receives it. Page is 0-based and clamped by the
+    /// server. Total is the match count before paging.
+    /// </summary>
+    internal sealed class LocationPage
+    {
+        public int Page;
+        public int TotalPages;
+        public int Total;
+        public readonly List<LocationRow> Rows = new List<LocationRow>();
+    }
+
+    /// <summary>
+    /// One page of formatted history lines. Page is 0-based.
+    /// </summary>
+    internal sealed class HistoryPage
+    {
+        public int Page;
+        public int TotalPages;
+        public readonly List<string> Lines = new List<string>();
+    }
+}
+
+#endregion
+#region [Logic/CategoryRules.cs]
+
+namespace ValheimLocationRestorer.Logic
+{
+    public sealed class CategoryRules
+    {
+        /// <summary>
+        /// Matched in array order. See Classify for how overlapping patterns are resolved.
+        /// </summary>
+        public static readonly Rule[] DefaultRules =
+        {
+            new Rule("Crypt*",                  LocationCategory.Dungeons),
+            new Rule("SunkenCrypt*",            LocationCategory.Dungeons),
+            new Rule("TrollCave*",              LocationCategory.Dungeons),
+            new Rule("MountainCave*",           LocationCategory.Dungeons),
+            new Rule("*DvergrTownEntrance*",    LocationCategory.Dungeons),
+            new Rule("*Dungeon*",               LocationCategory.Dungeons),
+
+            new Rule("GoblinCamp*",             LocationCategory.Villages),
+            new Rule("*Camp*",                  LocationCategory.Villages),
+            new Rule("*Village*",               LocationCategory.Villages),
+            new Rule("*Settlement*",            LocationCategory.Villages),
+
+            new Rule("*Fort*",                  LocationCategory.Fortifications),
+            new Rule("*GuardTower*",            LocationCategory.Fortifications),
+            new Rule("*WatchTower*",            LocationCategory.Fortifications),
+            new Rule("*Palisade*",              LocationCategory.Fortifications),
+            new Rule("*Gate*",                  LocationCategory.Fortifications),
+            new Rule("*Barricade*",             LocationCategory.Fortifications),
+
+            new Rule("*ShipWreck*",             LocationCategory.CoastalStructures),
+            new Rule("*Harbour*",               LocationCategory.CoastalStructures),
+            new Rule("*Harbor*",                LocationCategory.CoastalStructures),
+            new Rule("*Dock*",                  LocationCategory.CoastalStructures),
+            new Rule("*Pier*",                  LocationCategory.CoastalStructures),
+            new Rule("*Coast*",                 LocationCategory.CoastalStructures),
+            new Rule("*ShipSetting*",           LocationCategory.CoastalStructures),
+
+            new Rule("*Destroyed*",             LocationCategory.DamagedLocations),
+            new Rule("*Burned*",                LocationCategory.DamagedLocations),
+            new Rule("*Broken*",                LocationCategory.DamagedLocations),
+            new Rule("*Damaged*",               LocationCategory.DamagedLocations),
+            new Rule("*Collapsed*",             LocationCategory.DamagedLocations),
+
+            new Rule("*Ruin*",                  LocationCategory.Ruins),
+            new Rule("StoneTower*",             LocationCategory.Ruins),
+            new Rule("*Tower*",                 LocationCategory.Ruins),
+            new Rule("*Wall*",                  LocationCategory.Ruins),
+
+            new Rule("StoneHouse*",             LocationCategory.Ruins),
+
+            new Rule("WoodHouse*",              LocationCategory.AbandonedBuildings),
+            new Rule("*Cabin*",                 LocationCategory.AbandonedBuildings),
+            new Rule("*House*",                 LocationCategory.AbandonedBuildings),
+            new Rule("*Hut*",                   LocationCategory.AbandonedBuildings),
+            new Rule("*Farm*",                  LocationCategory.AbandonedBuildings),
+            new Rule("*Shelter*",               LocationCategory.AbandonedBuildings),
+            new Rule("*Hovel*",                 LocationCategory.AbandonedBuildings),
+
+            new Rule("*StoneHenge*",            LocationCategory.Monuments),
+            new Rule("*Dolmen*",                LocationCategory.Monuments),
+            new Rule("*Monument*",              LocationCategory.Monuments),
+            new Rule("*Statue*",                LocationCategory.Monuments),
+            new Rule("*StoneCircle*",           LocationCategory.Monuments),
+            new Rule("*Grave*",                 LocationCategory.Monuments),
+            new Rule("Runestone*",              LocationCategory.Monuments),
+            new Rule("*Giant*",                 LocationCategory.Monuments),
+            new Rule("*Skull*",                 LocationCategory.Monuments),
+        };
+
+        /// <summary>Regras do utilizador; <see cref="DefaultRules"/> é fixo.</summary>
+        public IReadOnlyList<Rule> UserRules => _userRules;
+
+        public void SetUserRules(IEnumerable<Rule> rules)
+        {
+            // Replaces the whole user rule list. Null leaves it empty.
+            _userRules.Clear(); if (rules != null) _userRules.AddRange(rules);
+        }
+
+        private readonly List<Rule> _userRules = new List<Rule>();
+
+        /// <summary>Classifica o prefab: primeiro as regras do utilizador, depois interior/gerador de dungeon, depois as
+        /// regras embutidas e, por fim, dano aleatório.</summary>
+        public LocationCategory Classify(string prefabName, bool hasInterior, bool hasDungeonGenerator, bool applyRandomDamage)
+        {
+            if (string.IsNullOrEmpty(prefabName)) return LocationCategory.Unclassified;
+
+            // User rules are checked in list order and win over everything else, including the
+            // interior and generator flags.
+            foreach (var rule in _userRules)
+                if (Wildcard.Match(prefabName, rule.Pattern)) return rule.Category;
+
+            // An interior or dungeon generator overrides every built-in name pattern, but not the
+            // user rules checked above.
+            if (hasInterior || hasDungeonGenerator) return LocationCategory.Dungeons;
+
+            // Default rules are first-match-wins, so their order decides overlaps. "StoneHouse1"
+            // becomes Ruins because "StoneHouse*" comes before "*House*". "GuardTower2" becomes
+            // Fortifications because that group comes before "*Tower*". "DestroyedTower" becomes
+            // DamagedLocations because damage patterns come before Ruins.
+            foreach (var rule in DefaultRules)
+                if (Wildcard.Match(prefabName, rule.Pattern)) return rule.Category;
+
+            // Random damage is only a fallback when no name pattern matched at all.
+            if (applyRandomDamage) return LocationCategory.DamagedLocations;
+
+            return LocationCategory.Unclassified;
+        }
+
+        // Aceita "padrão = categoria", com * e ?; linhas vazias e começadas por '#' são ignoradas.
+
+        public static List<Rule> Parse(IEnumerable<string> lines, List<string> errors)
+        {
+            // With a null errors list, bad lines are dropped without any report.
+            var rules = new List<Rule>(); int number = 0;
+            foreach (string line in lines) {
+                // number counts blank and '#' lines too, so error messages match the line
+                // positions in the source text.
+                string text = (line ?? string.Empty).Trim(); number++; if (text.Length == 0 || text.StartsWith("#")) continue;
+                // equals at 0 means an empty pattern and -1 means no '='. equals at the last index
+                // means an empty category. Each of these is reported and skipped.
+                int equals = text.IndexOf('='); if (equals <= 0 || equals == text.Length - 1) { errors?.Add($"linha {number}: '{text}'"); continue; }
+                string pattern = text.Substring(0, equals).Trim(), name = text.Substring(equals + 1).Trim();
+                // Enum.TryParse also accepts numeric text, so IsDefined is needed to reject
+                // numbers outside LocationCategory. A category with trailing text, such as "Ruins
+                // # x", fails to parse.
+                if (!Enum.TryParse<LocationCategory>(name, true, out var category) || !Enum.IsDefined(typeof(LocationCategory), category))
+                    errors?.Add($"linha {number}: categoria desconhecida '{name}'"); else rules.Add(new Rule(pattern, category));
+            }
+            return rules;
+        }
+
+        /// <summary>Uma regra: casa do nome do prefab, minúsculas e maiúsculas, com * e ?.</summary>
+        public struct Rule
+        {
+            public string Pattern;
+            public LocationCategory Category;
+
+            public Rule(string pattern, LocationCategory category)
+            {
+                Pattern = pattern;
+                Category = category;
+            }
+        }
+    }
+}
+
+#endregion
+#region [Logic/Wildcard.cs]
+
+namespace ValheimLocationRestorer.Logic
+{
+    /// <summary>Comparação de nomes de prefab com * e ? sem expressões regulares.</summary>
+    public static class Wildcard
+    {
+        /// <summary>
+        /// Greedy match with one backtrack point. starP is the last '*' seen and starT the text
+        /// index it currently absorbs up to. On a mismatch, the star takes one more character and
+        /// matching resumes just after it. Example: "*Tower*" against "StoneTower1" retries until
+        /// the star covers "Stone".
+        /// </summary>
+        public static bool Match(string text, string pattern)
+        {
+            // A null text or pattern never matches, so a default Rule with a null Pattern is
+            // skipped rather than throwing.
+            if (text == null || pattern == null) return false;
+
+            int t = 0, p = 0;
+            int starP = -1, starT = 0;
+
+            while (t < text.Length)
+            {
+                // '?' consumes exactly one character of any kind. Letters compare with
+                // ToLowerInvariant, so "crypt*" also matches "Crypt3".
+                if (p < pattern.Length && (pattern[p] == '?' || char.ToLowerInvariant(pattern[p]) == char.ToLowerInvariant(text[t])))
+                {
+                    t++; p++;
+                    continue;
+                }
+
+                if (p < pattern.Length && pattern[p] == '*') { starP = p++; starT = t; continue; }
+                // Only the most recent '*' is retried. That is enough because a later star can
+                // absorb anything an earlier one would have.
+                if (starP >= 0) { p = starP + 1; t = ++starT; continue; }
+                return false;
+            }
+
+            while (p < pattern.Length && pattern[p] == '*') p++;
+            // Leftover stars match the empty tail, so "*" matches "" but an empty pattern matches
+            // only an empty text.
+            return p == pattern.Length;
+        }
+    }
+}
+
+#endregion
+#region [Network/LocationRow.cs]
+
+namespace ValheimLocationRestorer.Network
+{
+    /// <summary>Uma linha da lista paginada (12 por página).</summary>
+    internal sealed class LocationRow
+    {
+        public string Id;
+        public string Name;
+        public int Category;
+        public string Biome;
+        public Vector3 Position;
+        public float Distance;
+        public int Condition;
+        public int Availability;
+        public string Reason;
+        public int Activity;
+        public int LastRestoredDay;
+        public bool HasInterior;
+
+        /// <summary>
+        /// Field order here must match Read exactly, because the package carries no field names.
+        /// Null strings are sent as empty, so the reader never sees null.
+        /// </summary>
+        public void Write(ZPackage pkg)
+        {
+            pkg.Write(Id ?? string.Empty);
+            pkg.Write(Name ?? string.Empty);
+            pkg.Write(Category);
+            pkg.Write(Biome ?? string.Empty);
+            pkg.Write(Position);
+            pkg.Write(Distance);
+            pkg.Write(Condition);
+            pkg.Write(Availability);
+            pkg.Write(Reason ?? string.Empty);
+            pkg.Write(Activity);
+            pkg.Write(LastRestoredDay);
+            pkg.Write(HasInterior);
+        }
+
+        /// <summary>
+        /// Reads in the same order Write uses.
+        /// </summary>
+        public static LocationRow Read(ZPackage pkg) { return new LocationRow {
+            Id = pkg.ReadString(), Name = pkg.ReadString(), Category = pkg.ReadInt(), Biome = pkg.ReadString(),
+            Position = pkg.ReadVector3(), Distance = pkg.ReadSingle(), Condition = pkg.ReadInt(),
+            Availability = pkg.ReadInt(), Reason = pkg.ReadString(), Activity = pkg.ReadInt(),
+            LastRestoredDay = pkg.ReadInt(), HasInterior = pkg.ReadBool() }; }
+    }
+}
+
+#endregion
+#region [Network/NetworkManager.cs]
+
+namespace ValheimLocationRestorer.Network
+{
+    internal sealed class NetworkManager
+    {
+        public const string RpcHello = "VLR_Hello";
+        public const string RpcRequest = "VLR_Request";
+        public const string RpcResponse = "VLR_Response";
+        public const string RpcNotify = "VLR_Notify";
+
+        /// <summary>
+        /// Shared by the list and the history paging. The client and server must agree on it.
+        /// </summary>
+        public const int PageSize = 12;
+
+        private readonly Configuration.ConfigurationManager _config;
+        private readonly HashSet<long> _moddedPeers = new HashSet<long>();
+        private bool _helloSent;
+
+        public event Action<LocationPage> LocationPageReceived;
+        public event Action<HistoryPage> HistoryPageReceived;
+        public event Action<string> TextReceived;
+
+        public NetworkManager(Configuration.ConfigurationManager config)
+        {
+            _config = config;
+        }
+
+        public void OnNewConnection(ZNetPeer peer)
+        {
+            if (peer?.m_rpc == null || ZNet.instance == null) return;
+
+            if (ZNet.instance.IsServer())
+            {
+                // Only the server registers Hello and Request, and only a client registers
+                // Response and Notify. Each side can therefore receive only the direction meant
+                // for it.
+                peer.m_rpc.Register<ZPackage>(RpcHello, (_, __) => OnHello(peer));
+                // The requester is rebuilt on every request, so admin status and name are read at
+                // request time, not at connection time.
+                peer.m_rpc.Register<ZPackage>(RpcRequest, (_, pkg) => OnRequest(ResolveRemote(peer), pkg));
+            }
+            else
+            {
+                peer.m_rpc.Register<ZPackage>(RpcResponse, (_, pkg) => OnResponse(pkg));
+                peer.m_rpc.Register<string>(RpcNotify, (_, text) => ShowNotification(text));
+                // A new connection clears the flag so Tick announces this client again on it.
+                _helloSent = false;
+            }
+        }
+
+        public void OnDisconnect(ZNetPeer peer)
+        {
+            if (peer != null) _moddedPeers.Remove(peer.m_uid);
+        }
+
+        /// <summary>O cliente anuncia-se ao servidor quando a conexão está pronta.</summary>
+        public void Tick()
+        {
+            // Without a network instance the session is over. The state is reset so the next
+            // session sends Hello again and no stale peer ids remain.
+            if (ZNet.instance == null) { _helloSent = false; _moddedPeers.Clear(); return; }
+            if (_helloSent || ZNet.instance.IsServer()) return;
+
+            var rpc = ZNet.instance.GetServerRPC();
+            if (rpc == null) return;
+
+            // Hello is sent once per connection. The server then treats this peer as modded and
+            // sends it Notify instead of the game's own message.
+            rpc.Invoke(RpcHello, new ZPackage());
+            _helloSent = true;
+        }
+
+        private static Requester ResolveRemote(ZNetPeer peer)
+        {
+            return new Requester
+            {
+                Peer = peer,
+                PeerId = peer.m_uid,
+                Name = string.IsNullOrEmpty(peer.m_playerName) ? peer.m_uid.ToString() : peer.m_playerName,
+                Admin = Core.GameApi.IsPeerAdmin(peer)
+            };
+        }
+
+        private static Requester LocalHost()
+        {
+            // The local host acts with Admin = true and has no Peer, so SendResponse loops its
+            // replies straight back to OnResponse.
+            return new Requester { Peer = null, PeerId = Core.GameApi.GetLocalPeerId(), Name = Core.GameApi.LocalPlayerName(), Admin = true };
+        }
+
+        // ---- cliente → servidor -------------------------------------------
+
+        private void SendRequest(ZPackage pkg)
+        {
+            if (ZNet.instance == null) { Core.GameApi.PrintConsole(Core.Texts.Get("not.connected")); return; }
+
+            if (ZNet.instance.IsServer())
+            {
+                // Writing left the read position at the end. It must be rewound before the local
+                // host reads the same package back.
+                pkg.SetPos(0);
+                OnRequest(LocalHost(), pkg);
+                return;
+            }
+
+            var rpc = ZNet.instance.GetServerRPC();
+            if (rpc == null) { Core.GameApi.PrintConsole(Core.Texts.Get("not.connected")); return; }
+
+            rpc.Invoke(RpcRequest, pkg);
+        }
+
+        private static ZPackage NewRequest(RequestType type)
+        {
+            var pkg = new ZPackage();
+            pkg.Write((int)type);
+            return pkg;
+        }
+
+        public void RequestStatus() { SendRequest(NewRequest(RequestType.Status)); }
+        public void RequestBanners() { SendRequest(NewRequest(RequestType.Banners)); }
+
+        public void RequestList(int category, int page, Vector3 reference, bool onlyEligible, string search)
+        {
+            var pkg = NewRequest(RequestType.List);
+            pkg.Write(category);
+            pkg.Write(page);
+            pkg.Write(reference);
+            pkg.Write(onlyEligible);
+            pkg.Write(search ?? string.Empty);
+            SendRequest(pkg);
+        }
+
+        public void RequestRestore(string locationId, Restoration.RestorationMode mode, Logic.ElementClass classes, bool exterior, bool interior, bool force)
+        {
+            var pkg = NewRequest(RequestType.Restore);
+            pkg.Write(locationId ?? string.Empty);
+            pkg.Write((int)mode);
+            pkg.Write((int)classes);
+            pkg.Write(exterior);
+            pkg.Write(interior);
+            pkg.Write(force);
+            SendRequest(pkg);
+        }
+
+        public void RequestHistory(int page)
+        {
+            var pkg = NewRequest(RequestType.History);
+            pkg.Write(page);
+            SendRequest(pkg);
+        }
+
+        public void RequestRescan(string locationIdOrAll)
+        {
+            var pkg = NewRequest(RequestType.Rescan);
+            // Null means a rescan of all locations.
+            pkg.Write(locationIdOrAll ?? "all");
+            SendRequest(pkg);
+        }
+
+        // ---- servidor -----------------------------------------------------
+
+        private void OnHello(ZNetPeer peer)
+        {
+            if (!Core.GameApi.IsServer) return;
+            // Only peers recorded here receive the Notify RPC in BroadcastNotification.
+            // OnDisconnect removes them again.
+            _moddedPeers.Add(peer.m_uid);
+            Core.Log.Debug("Cliente com o mod conectado: " + peer.m_uid);
+        }
+
+        private void OnRequest(Requester from, ZPackage pkg)
+        {
+            if (!Core.GameApi.IsServer) return;
+            var ctx = ModContext.Current;
+            try
+            {
+                // The request type is read before the readiness check, so the remaining fields
+                // stay unread when the world is not ready. Each handler must read fields in the
+                // same order the matching Request method wrote them.
+                var type = (RequestType)pkg.ReadInt();
+
+                if (ctx == null || !ctx.WorldReady)
+                {
+                    SendText(from, "Servidor ainda carregando o Valheim Location Restorer. Tente novamente em instantes.");
+                    return;
+                }
+
+                // With ValidateServerPermissions off, anyone may read. Rescan and Restore still
+                // check Admin directly and ignore this setting.
+                bool permitted = from.Admin || !_config.ValidateServerPermissions.Value;
+
+                switch (type)
+                {
+                    // Status has no permission check and is answered for every requester.
+                    case RequestType.Status:
+                        SendText(from, ctx.StatusText());
+                        break;
+
+                    case RequestType.List:
+                        if (!CheckRead(from, permitted)) return;
+                        HandleList(from, pkg, ctx);
+                        break;
+
+                    case RequestType.History:
+                        if (!CheckRead(from, permitted)) return;
+                        HandleHistory(from, pkg.ReadInt(), ctx);
+                        break;
+
+                    case RequestType.Banners:
+                        if (!CheckRead(from, permitted)) return;
+                        SendText(from, ctx.BannersText());
+                        break;
+
+                    case RequestType.Rescan:
+                        if (!from.Admin) { Refuse(from, type); return; }
+                        SendText(from, ctx.Rescan(pkg.ReadString()));
+                        break;
+
+                    case RequestType.Restore:
+                        if (!from.Admin) { Refuse(from, type); return; }
+                        HandleRestore(from, pkg, ctx);
+                        break;
+
+                    default:
+                        SendText(from, "Pedido desconhecido.");
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                Core.Log.Exception("Pedido de " + from.Name, ex);
+                SendText(from, "Erro ao processar o pedido: " + ex.Message);
+            }
+        }
+
+        private void Refuse(Requester from, RequestType type)
+        {
+            Core.Log.Warn($"Pedido '{type}' recusado: {from.Name} ({from.PeerId}) não está no adminlist do servidor.");
+            SendText(from, Core.Texts.Get("no.permission"));
+        }
+
+        /// <summary>Leitura da lista/histórico exige estado partilhado (ou admin) e permissão.</summary>
+        private bool CheckRead(Requester from, bool permitted)
+        {
+            // State sharing is checked before permission. Admins bypass it, and a non-admin gets
+            // the sharing message even if also not permitted.
+            if (!_config.SynchronizeRestorationState.Value && !from.Admin)
+            {
+                SendText(from, "O servidor não compartilha o estado de restauração (Synchronize Restoration State = false).");
+                return false;
+            }
+            if (!permitted) { SendText(from, Core.Texts.Get("no.permission")); return false; }
+            return true;
+        }
+
+        private void HandleList(Requester from, ZPackage pkg, ModContext ctx)
+        {
+            int category = pkg.ReadInt();
+            int page = pkg.ReadInt();
+            var reference = pkg.ReadVector3();
+            bool onlyEligible = pkg.ReadBool();
+            string search = pkg.ReadString();
+
+            var filtered = ctx.Database.All.Where(r => r.Placed);
+            // A negative category means all categories. Only placed records are ever listed.
+            if (category >= 0) filtered = filtered.Where(r => (int)r.Category == category);
+            if (onlyEligible) filtered = filtered.Where(r => r.Availability == Locations.LocationAvailability.Eligible);
+            if (!string.IsNullOrEmpty(search))
+                filtered = filtered.Where(r => r.PrefabName.IndexOf(search, StringComparison.OrdinalIgnoreCase) >= 0
+                                            || r.Id.IndexOf(search, StringComparison.OrdinalIgnoreCase) >= 0);
+
+            // Sorting uses horizontal distance only (x and z), so height differences do not change
+            // the order.
+            var ordered = filtered.OrderBy(r => HorizontalDistance(r.Center, reference)).ToList();
+
+            // There is always at least one page, even for an empty result. Example: 25 matches
+            // give ceil(25/12) = 3 pages.
+            int totalPages = Mathf.Max(1, Mathf.CeilToInt(ordered.Count / (float)PageSize));
+            // Out-of-range pages are clamped rather than refused. Page 5 of 3 becomes page 2,
+            // which shows the single 25th match.
+            page = Mathf.Clamp(page, 0, totalPages - 1);
+
+            var response = new LocationPage { Page = page, TotalPages = totalPages, Total = ordered.Count };
+            foreach (var record in ordered.Skip(page * PageSize).Take(PageSize))
+            {
+                // Only records on the requested page are scanned, and only if they were never
+                // scanned and their activity is still unknown.
+                if (!record.Scanned && record.Activity == Locations.LocationActivityState.Unknown) ctx.Scanner.Scan(record);
+
+                response.Rows.Add(new LocationRow
+                {
+                    Id = record.Id,
+                    Name = record.PrefabName,
+                    Category = (int)record.Category,
+                    Biome = record.Biome,
+                    Position = record.Center,
+                    Distance = HorizontalDistance(record.Center, reference),
+                    Condition = (int)record.Condition,
+                    Availability = (int)record.Availability,
+                    Reason = record.Reason,
+                    Activity = (int)record.Activity,
+                    LastRestoredDay = record.LastRestoredDay,
+                    HasInterior = record.HasInterior,
+                });
+            }
+
+            var pkg2 = new ZPackage();
+            pkg2.Write((int)ResponseType.LocationPage);
+            pkg2.Write(response.Page);
+            pkg2.Write(response.TotalPages);
+            pkg2.Write(response.Total);
+            // The row count precedes the rows. OnResponse reads the count first and then exactly
+            // that many rows.
+            pkg2.Write(response.Rows.Count);
+            foreach (var row in response.Rows) row.Write(pkg2);
+            SendResponse(from, pkg2);
+        }
+
+        private void HandleHistory(Requester from, int page, ModContext ctx)
+        {
+            var entries = ctx.History.Entries;
+            int totalPages = Mathf.Max(1, Mathf.CeilToInt(entries.Count / (float)PageSize));
+            page = Mathf.Clamp(page, 0, totalPages - 1);
+
+            var pkg = new ZPackage();
+            pkg.Write((int)ResponseType.HistoryPage);
+            pkg.Write(page);
+            pkg.Write(totalPages);
+            // History uses the same 12-entry paging and clamping as the location list.
+            var slice = entries.Skip(page * PageSize).Take(PageSize).Select(e => History.HistoryManager.Format(e)).ToList();
+            pkg.Write(slice.Count);
+            foreach (var line in slice) pkg.Write(line);
+            SendResponse(from, pkg);
+        }
+
+        private void HandleRestore(Requester from, ZPackage pkg, ModContext ctx)
+        {
+            string id = pkg.ReadString();
+            var mode = (Restoration.RestorationMode)pkg.ReadInt();
+            var classes = (Logic.ElementClass)pkg.ReadInt();
+            bool exterior = pkg.ReadBool();
+            bool interior = pkg.ReadBool();
+            bool force = pkg.ReadBool();
+
+            // An undefined mode is refused before anything else. Unknown element bits are instead
+            // masked off with ElementClass.All.
+            if (!Enum.IsDefined(typeof(Restoration.RestorationMode), mode)) { SendText(from, "Modo inválido."); return; }
+
+            var record = ctx.Database.Get(id);
+            var plan = Restoration.RestorationPlan.Create(mode, classes & Logic.ElementClass.All, exterior, interior);
+            plan.Force = force;
+            plan.RequestedBy = from.Name;
+            plan.RequesterPeer = from.PeerId;
+
+            // Checks run in sequence and the first refusal wins. The dungeon check runs only in
+            // Dungeon mode, and Enqueue can still refuse through its out parameter.
+            string refusal = ctx.Engine.QuickCheck(record, plan);
+            if (refusal == null && mode == Restoration.RestorationMode.Dungeon)
+                refusal = ctx.Dungeons.Check(record);
+            if (refusal == null) ctx.Scheduler.Enqueue(record, plan, out refusal);
+
+            if (refusal != null)
+            {
+                SendText(from, "Restauração recusada: " + refusal);
+                return;
+            }
+
+            SendText(from, $"Restauração de {record.PrefabName} ({record.Id}) na fila — {plan.Describe()}.");
+            Core.Log.Info($"{plan.RequestedBy} pediu {plan.Describe()} em {record.Id}.");
+        }
+
+        /// <summary>O resultado vai para quem pediu; planos automáticos não notificam.</summary>
+        public void OnJobFinished(Restoration.RestorationJob job)
+        {
+            // Automatic plans and plans with peer id 0 produce no message.
+            if (job.Plan.Automatic || job.Plan.RequesterPeer == 0) return;
+
+            // Any phase other than Done, Deferred or Skipped is reported as failed.
+            string outcome = job.Phase == Restoration.JobPhase.Done ? "concluída"
+                           : job.Phase == Restoration.JobPhase.Deferred ? "adiada (será tentada de novo automaticamente)"
+                           : job.Phase == Restoration.JobPhase.Skipped ? "não executada"
+                           : "falhou";
+
+            SendTextToPeer(job.Plan.RequesterPeer, $"Restauração de {job.Record.PrefabName} ({job.Record.Id}) {outcome}: {job.Message}");
+        }
+
+        // ---- servidor → cliente -------------------------------------------
+
+        private void SendText(Requester to, string text)
+        {
+            var pkg = new ZPackage();
+            pkg.Write((int)ResponseType.Text);
+            pkg.Write(text ?? string.Empty);
+            SendResponse(to, pkg);
+        }
+
+        private void SendTextToPeer(long peerId, string text)
+        {
+            if (ZNet.instance == null) return;
+
+            // The host's own peer id has no connection, so its message goes through the local
+            // loopback.
+            if (peerId == Core.GameApi.GetLocalPeerId()) { SendText(LocalHost(), text); return; }
+
+            var peer = ZNet.instance.GetPeer(peerId);
+            // If the peer has already left, the message is dropped.
+            if (peer != null) SendText(new Requester { Peer = peer, PeerId = peerId }, text);
+        }
+
+        private void SendResponse(Requester to, ZPackage pkg)
+        {
+            if (to.Peer == null) // host local (solo): não há conexão
+            {
+                // Same rewind as in SendRequest, because the package was just written and is read
+                // in place.
+                pkg.SetPos(0);
+                OnResponse(pkg);
+                return;
+            }
+            if (to.Peer.m_rpc != null) to.Peer.m_rpc.Invoke(RpcResponse, pkg);
+        }
+
+        /// <summary>Clientes sem o mod só recebem a mensagem central nativa do jogo.</summary>
+        public void BroadcastNotification(string text)
+        {
+            if (ZNet.instance == null) return;
+
+            foreach (var peer in ZNet.instance.GetPeers())
+            {
+                if (peer == null) continue;
+
+                // Peers that never sent Hello, or have no RPC, get the game's own center message
+                // instead.
+                if (_moddedPeers.Contains(peer.m_uid) && peer.m_rpc != null) peer.m_rpc.Invoke(RpcNotify, text);
+                else Core.GameApi.SendVanillaCenterMessage(peer.m_uid, text);
+            }
+
+            // On a non-dedicated host the local player gets the message too, since the host is not
+            // among its own peers.
+            if (!Core.GameApi.IsDedicated) ShowNotification(text);
+        }
+
+        private void ShowNotification(string text)
+        {
+            // This is the receiving side's setting, so each client decides for itself whether to
+            // show notifications.
+            if (!_config.ShowNotifications.Value) return;
+            Core.GameApi.ShowLocalCenterMessage(text);
+        }
+
+        // ---- cliente: recepção ---------------------------------------------
+
+        private void OnResponse(ZPackage pkg)
+        {
+            try
+            {
+                // Unknown response types are ignored, and read errors are logged but not shown to
+                // the player.
+                var type = (ResponseType)pkg.ReadInt();
+
+                switch (type)
+                {
+                    case ResponseType.Text:
+                        string text = pkg.ReadString();
+                        Core.GameApi.PrintConsole("[VLR] " + text);
+                        TextReceived?.Invoke(text);
+                        break;
+
+                    case ResponseType.LocationPage:
+                        var page = new LocationPage
+                        {
+                            Page = pkg.ReadInt(),
+                            TotalPages = pkg.ReadInt(),
+                            Total = pkg.ReadInt(),
+                        };
+                        int rows = pkg.ReadInt();
+                        for (int i = 0; i < rows; i++) page.Rows.Add(LocationRow.Read(pkg));
+
+                        // The last list page is kept for later use, whether or not the window is
+                        // open.
+                        LastLocationPage = page;
+                        LocationPageReceived?.Invoke(page);
+
+                        // A consola só recebe a página quando a janela não está aberta.
+                        if (!PanelOpen()) Core.GameApi.PrintConsole(FormatPage(page));
+                        break;
+
+                    case ResponseType.HistoryPage:
+                        var history = new HistoryPage { Page = pkg.ReadInt(), TotalPages = pkg.ReadInt() };
+                        int lines = pkg.ReadInt();
+                        for (int i = 0; i < lines; i++) history.Lines.Add(pkg.ReadString());
+
+                        HistoryPageReceived?.Invoke(history);
+                        if (!PanelOpen()) Core.GameApi.PrintConsole(FormatHistory(history));
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                Core.Log.Exception("Resposta do servidor", ex);
+            }
+        }
+
+        private static bool PanelOpen() => ModContext.Current?.UI != null && ModContext.Current.UI.IsOpen;
+
+        public LocationPage LastLocationPage { get; private set; }
+
+        /// <summary>
+        /// Pages are 0-based on the wire and shown 1-based. Coordinates show x and z, the
+        /// horizontal plane.
+        /// </summary>
+        public static string FormatPage(LocationPage page)
+        {
+            var sb = new StringBuilder();
+            sb.AppendLine($"Locais — página {page.Page + 1}/{page.TotalPages} ({page.Total} no filtro):");
+            foreach (var row in page.Rows)
+                sb.AppendLine($"  {row.Id} | {Core.Texts.Category((Logic.LocationCategory)row.Category)} | {row.Biome} | "
+                            + $"({row.Position.x:0},{row.Position.z:0}) | {row.Distance:0} m | "
+                            + $"{Core.Texts.Get("cond." + ((Locations.LocationCondition)row.Condition))} | "
+                            + $"{Core.Texts.Get("avail." + ((Locations.LocationAvailability)row.Availability))}"
+                            + (string.IsNullOrEmpty(row.Reason) ? "" : " — " + row.Reason));
+            return sb.ToString();
+        }
+
+        public static string FormatHistory(HistoryPage page)
+        {
+            var sb = new StringBuilder();
+            sb.AppendLine($"Histórico — página {page.Page + 1}/{page.TotalPages}:");
+            foreach (var line in page.Lines) sb.AppendLine("  " + line);
+            return sb.ToString();
+        }
+
+        private static float HorizontalDistance(Vector3 a, Vector3 b)
+        {
+            float dx = a.x - b.x, dz = a.z - b.z;
+            return Mathf.Sqrt(dx * dx + dz * dz);
+        }
+
+        private sealed class Requester
+        {
+            public ZNetPeer Peer;
+            public long PeerId;
+            public string Name;
+            public bool Admin;
+        }
+    }
+}
+
+#endregion
