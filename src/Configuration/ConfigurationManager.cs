@@ -119,6 +119,12 @@ internal sealed class ConfigurationManager
         OnlyRestoreModifiedLocations = Server(Restoration, "Only Restore Modified Locations", true,
             "Restaurações automáticas ignoram locais cuja impressão digital não mudou desde a " +
             "última varredura/restauração (evita trabalho inútil).");
+        OnlyDiscoveredLocations = Server(Restoration, "Only Discovered Locations", true,
+            "A lista e o ciclo automático só incluem locais já descobertos por jogadores " +
+            "(alguém chegou perto deles).");
+        DiscoveryDistance = Server(Restoration, "Discovery Distance", 40f,
+            "Distância, em metros, da borda de um local a que um jogador precisa chegar para descobri-lo.",
+            new AcceptableValueRange<float>(5f, 500f));
 
         EnableDungeons = Server(Categories, "Enable Dungeons", true,
             "Burial Chambers, Troll Caves, Sunken Crypts, Frost Caves, Infested Mines e outras masmorras.");
@@ -170,6 +176,11 @@ internal sealed class ConfigurationManager
         WaitWhenPlayersInside = Server(WorldCycle, "Wait When Players Are Inside Affected Locations", true,
             "Adia a restauração de um local enquanto houver jogadores nele. Jogadores DENTRO de " +
             "masmorras sempre adiam (regra de segurança).");
+        AutomaticOnlyAwayFromPlayers = Server(WorldCycle, "Automatic Only Away From Players", true,
+            "Restaurações automáticas adiam locais nas zonas que o jogo mantém carregadas em volta " +
+            "de algum jogador.");
+        PrioritizeNearestToPlayers = Server(WorldCycle, "Prioritize Nearest To Players", true,
+            "No ciclo automático, restaura primeiro os locais mais próximos dos jogadores.");
 
         EnablePlayerNotifications = Server(Notifications, "Enable Player Notifications", true,
             "Envia as mensagens abaixo a todos os jogadores conectados.");
@@ -237,6 +248,9 @@ internal sealed class ConfigurationManager
         ScanLocationsPerStep = Server(Performance, "Scan Locations Per Step", 6,
             "Locais verificados por passo da varredura em segundo plano.",
             new AcceptableValueRange<int>(1, 100));
+        SecondsBetweenAutomaticRestorations = Server(Performance, "Seconds Between Automatic Restorations", 5f,
+            "Pausa, em segundos, entre duas restaurações automáticas; cresce com o tamanho da última.",
+            new AcceptableValueRange<float>(0f, 600f));
 
         // This must run after all four read-only safety entries are bound. Called earlier, it
         // would read fields that are still null.
@@ -365,6 +379,8 @@ internal sealed class ConfigurationManager
     public readonly ConfigEntry<bool> EnableCustomRestoration;
     public readonly ConfigEntry<string> AutomaticRestorationMode;
     public readonly ConfigEntry<bool> OnlyRestoreModifiedLocations;
+    public readonly ConfigEntry<bool> OnlyDiscoveredLocations;
+    public readonly ConfigEntry<float> DiscoveryDistance;
 
     public readonly ConfigEntry<bool> EnableDungeons;
     public readonly ConfigEntry<bool> EnableRuins;
@@ -386,6 +402,8 @@ internal sealed class ConfigurationManager
     public readonly ConfigEntry<int> WarningDaysBeforeRestoration;
     public readonly ConfigEntry<bool> RequireSleepTransition;
     public readonly ConfigEntry<bool> WaitWhenPlayersInside;
+    public readonly ConfigEntry<bool> AutomaticOnlyAwayFromPlayers;
+    public readonly ConfigEntry<bool> PrioritizeNearestToPlayers;
 
     public readonly ConfigEntry<bool> EnablePlayerNotifications;
     public readonly ConfigEntry<string> WarningMessage;
@@ -418,4 +436,5 @@ internal sealed class ConfigurationManager
     public readonly ConfigEntry<int> MaximumSimultaneousOperations;
     public readonly ConfigEntry<bool> EnableBackgroundScanning;
     public readonly ConfigEntry<int> ScanLocationsPerStep;
+    public readonly ConfigEntry<float> SecondsBetweenAutomaticRestorations;
 }

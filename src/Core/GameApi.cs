@@ -150,6 +150,12 @@ namespace ValheimLocationRestorer.Core
             }
         }
 
+        /// <summary>Começa a carregar o prefab do local e, com rooms, as salas da masmorra.</summary>
+        public static LocationPreload BeginPreload(ZoneSystem.ZoneLocation location, bool rooms) => new LocationPreload(location, rooms);
+
+        /// <summary>Zonas de cada lado de um jogador que o jogo mantém carregadas.</summary>
+        public static int PlayerVisibleZones() => ZoneSystem.instance != null ? ZoneSystem.instance.m_activeArea : 0;
+
         /// <summary>
         /// This must match the game's overload exactly. Any difference makes ResolveSpawnLocation
         /// return null, which disables restoration.

@@ -115,6 +115,11 @@ namespace ValheimLocationRestorer.Locations
             }
         }
 
+        public bool IsAnalyzed(ZoneSystem.ZoneLocation location)
+        {
+            return location != null && _locations.ContainsKey(GameApi.LocationHash(location));
+        }
+
         public LocationAnalysis Analyze(ZoneSystem.ZoneLocation location)
         {
             // A null location returns null and is not cached.

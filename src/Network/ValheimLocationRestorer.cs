@@ -8,6 +8,25 @@ using UnityEngine;
 
 namespace ValheimLocationRestorer.Network
 {
+    /// <summary>Sent first in every request; each handler reads the fields its Request wrote.</summary>
+    internal enum RequestType
+    {
+        Status,
+        List,
+        History,
+        Banners,
+        Rescan,
+        Restore
+    }
+
+    /// <summary>Sent first in every response.</summary>
+    internal enum ResponseType
+    {
+        Text,
+        LocationPage,
+        HistoryPage
+    }
+
     /// <summary>
     /// One page of the location list as the client receives it. Page is 0-based and clamped by the
     /// server. Total is the match count before paging.
@@ -545,8 +564,9 @@ namespace ValheimLocationRestorer.Network
             bool onlyEligible = pkg.ReadBool();
             string search = pkg.ReadString();
 
-            var filtered = ctx.Database.All.Where(r => r.Placed);
-            // A negative category means all categories. Only placed records are ever listed.
+            var filtered = ctx.Database.All.Where(r => r.Placed && (r.Discovered || !_config.OnlyDiscoveredLocations.Value));
+            // A negative category means all categories. Only placed records are ever listed, and
+            // only discovered ones with OnlyDiscoveredLocations on, as in the cycle.
             if (category >= 0) filtered = filtered.Where(r => (int)r.Category == category);
             if (onlyEligible) filtered = filtered.Where(r => r.Availability == Locations.LocationAvailability.Eligible);
             if (!string.IsNullOrEmpty(search))
@@ -569,7 +589,7 @@ namespace ValheimLocationRestorer.Network
             {
                 // Only records on the requested page are scanned, and only if they were never
                 // scanned and their activity is still unknown.
-                if (!record.Scanned && record.Activity == Locations.LocationActivityState.Unknown) ctx.Scanner.Scan(record);
+                if (!record.Scanned && record.Activity == Locations.LocationActivity.Unknown) ctx.Scanner.Scan(record);
 
                 response.Rows.Add(new LocationRow
                 {

@@ -560,7 +560,7 @@ namespace ValheimLocationRestorer.Restoration
 
                 AreaRegion region = job.Area.RegionOf(zdo.GetPosition());
                 // Objects outside both area regions are ignored.
-                if (region == AreaRegion.None)
+                if (region == AreaRegion.Outside)
                 {
                     continue;
                 }

@@ -38,9 +38,9 @@ namespace ValheimLocationRestorer.Restoration
         public double SlowestStepMs;
         public JobPhase SlowestStep;
         /// <summary>
-        /// Relies on enum ordering, so Completed and every phase declared after it count as
+        /// Relies on enum ordering, so Done and every phase declared after it count as
         /// finished.
         /// </summary>
-        public bool Finished { get { return Phase >= JobPhase.Completed; } }
+        public bool Finished { get { return Phase >= JobPhase.Done; } }
     }
 }
