@@ -25,6 +25,8 @@ public static class StringExtensionMethods
 internal static class Out
 {
     public static void Line(string text) => System.Console.Out.WriteLine(text);
+    /// <summary>A multi-line message on one line.</summary>
+    public static string Flat(object text) => string.Join(" / ", text.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries));
 }
 
 public struct Vector2s : IEquatable<Vector2s>
@@ -362,7 +364,7 @@ public class ZRpc
     /// <summary>A call to the other end: the client shows what it received.</summary>
     public void Invoke(string method, params object[] parameters)
     {
-        Out.Line("[" + m_socket.Host + "] " + method + ": " + string.Join(" ", parameters.Select(p => p is ZPackage z ? "(" + z.Size() + " bytes)" : p)).Replace("\n", " / "));
+        Out.Line("[" + m_socket.Host + "] " + method + ": " + Out.Flat(string.Join(" ", parameters.Select(p => p is ZPackage z ? "(" + z.Size() + " bytes)" : p))));
     }
 
     /// <summary>A call from the other end, handed to what this side registered.</summary>
@@ -389,7 +391,7 @@ public class ZRoutedRpc
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
         ZNetPeer peer = ZNet.instance.GetPeer(targetPeerID);
-        if (peer != null) Out.Line("[" + peer.m_playerName + "] " + methodName + ": " + parameters.Last().ToString().Replace("\n", " / "));
+        if (peer != null) Out.Line("[" + peer.m_playerName + "] " + methodName + ": " + Out.Flat(parameters.Last()));
     }
 }
 
@@ -498,7 +500,7 @@ public class MessageHud : MonoBehaviour
     public static MessageHud instance;
     private void Awake() => instance = this;
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool fromOther = false, bool priority = false)
-        => Out.Line("[Mensagem] " + text.Replace("\n", " / "));
+        => Out.Line("[Mensagem] " + Out.Flat(text));
 }
 
 public class Console : MonoBehaviour
