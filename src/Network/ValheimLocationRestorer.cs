@@ -564,9 +564,10 @@ namespace ValheimLocationRestorer.Network
             bool onlyEligible = pkg.ReadBool();
             string search = pkg.ReadString();
 
-            var filtered = ctx.Database.All.Where(r => r.Placed && (r.Discovered || !_config.OnlyDiscoveredLocations.Value));
-            // A negative category means all categories. Only placed records are ever listed, and
-            // only discovered ones with OnlyDiscoveredLocations on, as in the cycle.
+            var filtered = ctx.Database.All.Where(r => r.Placed);
+            // As in the cycle, only discovered records while OnlyDiscoveredLocations is on.
+            if (_config.OnlyDiscoveredLocations.Value) filtered = filtered.Where(r => r.Discovered);
+            // A negative category means all categories. Only placed records are ever listed.
             if (category >= 0) filtered = filtered.Where(r => (int)r.Category == category);
             if (onlyEligible) filtered = filtered.Where(r => r.Availability == Locations.LocationAvailability.Eligible);
             if (!string.IsNullOrEmpty(search))
