@@ -22,15 +22,13 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
+        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public string DependencyGUID { get; }
-        public BepInDependency(string guid) { DependencyGUID = guid; }
+        public BepInDependency(string guid) { }
     }
 
     public static class Paths
@@ -103,12 +101,10 @@ namespace BepInEx.Configuration
     {
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
             Description = description;
             AcceptableValues = acceptableValues;
-            Tags = tags;
         }
     }
 

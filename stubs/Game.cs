@@ -408,7 +408,6 @@ public class ZPackage
     }
 
     public void Write(int v) => m_writer.Write(v);
-    public void Write(long v) => m_writer.Write(v);
     public void Write(float v) => m_writer.Write(v);
     public void Write(bool v) => m_writer.Write(v);
     public void Write(string v) => m_writer.Write(v);
@@ -496,7 +495,7 @@ public class WorldGenerator
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
     public static MessageHud instance;
     private void Awake() => instance = this;
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool fromOther = false, bool priority = false)

@@ -32,13 +32,7 @@ namespace Jotunn.Utils
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibility : Attribute
     {
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
-        public NetworkCompatibility(CompatibilityLevel level, VersionStrictness strictness)
-        {
-            EnforceModOnClients = level;
-            EnforceSameVersion = strictness;
-        }
+        public NetworkCompatibility(CompatibilityLevel level, VersionStrictness strictness) { }
     }
 }
 

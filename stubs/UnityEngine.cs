@@ -84,7 +84,6 @@ namespace UnityEngine
         public static float Min(float a, float b) => Math.Min(a, b);
         public static float Max(float a, float b) => Math.Max(a, b);
         public static int Max(int a, int b) => Math.Max(a, b);
-        public static float Clamp(float v, float min, float max) => Math.Clamp(v, min, max);
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => Math.Clamp(v, 0f, 1f);
         public static int CeilToInt(float v) => (int)Math.Ceiling(v);
@@ -102,9 +101,9 @@ namespace UnityEngine
         A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z
     }
 
-    public enum TextAnchor { UpperLeft, MiddleLeft, MiddleCenter }
-    public enum HorizontalWrapMode { Wrap, Overflow }
-    public enum VerticalWrapMode { Truncate, Overflow }
+    public enum TextAnchor { MiddleLeft, MiddleCenter }
+    public enum HorizontalWrapMode { Wrap }
+    public enum VerticalWrapMode { Truncate }
 
     public static class Time
     {
