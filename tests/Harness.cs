@@ -4,6 +4,7 @@ using System.Linq;
 using BepInEx;
 using Example;
 using UnityEngine;
+using ValheimLocationRestorer;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -50,13 +51,13 @@ namespace Tests
         public Game(string settings = null, string dir = null, string extraInstances = "")
         {
             Dir = dir ?? Directory.CreateTempSubdirectory("mod-test").FullName;
-            if (settings != null) File.WriteAllText(Path.Combine(Dir, "Dorlatra.ValheimLocationRestorer.cfg"), settings);
+            if (settings != null) File.WriteAllText(Path.Combine(Dir, Plugin.PluginGuid + ".cfg"), settings);
             File.WriteAllText(Path.Combine(Dir, "world.json"), World.Replace("EXTRA", extraInstances));
             System.Console.SetOut(_out);
             Host.Start(Path.Combine(Dir, "world.json"), Dir);
         }
 
-        public string StateDir => Path.Combine(Dir, "Dorlatra.ValheimLocationRestorer", "worlds", "Teste_7");
+        public string StateDir => Path.Combine(Dir, Plugin.PluginGuid, "worlds", "Teste_7");
 
         /// <summary>Runs the lines as the example does and returns what they printed.</summary>
         public string Do(params string[] lines)

@@ -13,7 +13,7 @@ namespace Tests
         public void StartWritesSettingsAnswersTheCommandAndPatchesTheGame()
         {
             using Game game = new Game();
-            string cfg = File.ReadAllText(Path.Combine(game.Dir, "Dorlatra.ValheimLocationRestorer.cfg"));
+            string cfg = File.ReadAllText(Path.Combine(game.Dir, Plugin.PluginGuid + ".cfg"));
             foreach (string section in new[] { "General", "Restoration", "Location Categories", "Protection", "World Cycle", "Performance" })
                 Assert.Contains("[" + section + "]", cfg);
             Assert.Contains("Only Discovered Locations = true", cfg);
@@ -28,8 +28,8 @@ namespace Tests
         public void WorldLoadReadsRulesAndSavedState()
         {
             string dir = Directory.CreateTempSubdirectory("mod-test").FullName;
-            File.WriteAllText(Path.Combine(dir, "Dorlatra.ValheimLocationRestorer.categories.txt"), "StoneTower*=Fortifications\n");
-            string state = Path.Combine(dir, "Dorlatra.ValheimLocationRestorer", "worlds", "Teste_7");
+            File.WriteAllText(Path.Combine(dir, Plugin.PluginGuid + ".categories.txt"), "StoneTower*=Fortifications\n");
+            string state = Path.Combine(dir, Plugin.PluginGuid, "worlds", "Teste_7");
             Directory.CreateDirectory(state);
             File.WriteAllText(Path.Combine(state, "state.json"), "{\"discoverySeeded\": true, \"locations\": [{\"id\": \"" + Game.Crypt +
                 "\", \"discovered\": true, \"fingerprintVersion\": 1, \"baselineFingerprint\": 5, \"baselineCount\": 9, \"lastRestoredDay\": 7}]}");
@@ -86,8 +86,8 @@ namespace Tests
         public void CycleWarnsWaitsForSleepAndRestores()
         {
             using Game game = new Game(ShortCycle);
-            Assert.Contains("[Mensagem] VALHEIM LOCATION RESTORER / Atenção, guerreiros!", game.Do("wait 15"));
-            Assert.Contains("[Mensagem] VALHEIM LOCATION RESTORER / A restauração foi adiada", game.Do("wait 10"));
+            Assert.Matches(@"\[Mensagem\] .* / Atenção, guerreiros!", game.Do("wait 15"));
+            Assert.Matches(@"\[Mensagem\] .* / A restauração foi adiada", game.Do("wait 10"));
             string output = game.Do("sleep", "wait 5");
             Assert.Contains("A restauração periódica do mundo começou", output);
             Assert.Contains("Restauração concluída: 0 locais renovados.", output);
@@ -178,10 +178,10 @@ namespace Tests
             using Game game = new Game(ShortCycle);
             game.Do("connect Bjorn modded admin", "connect Sigrid");
             string warning = game.Do("wait 15");
-            Assert.Contains("[Bjorn] VLR_Notify: VALHEIM LOCATION RESTORER", warning);
-            Assert.Contains("[Sigrid] ShowMessage: VALHEIM LOCATION RESTORER", warning);
+            Assert.Matches(@"\[Bjorn\] VLR_Notify: .* / Atenção, guerreiros!", warning);
+            Assert.Matches(@"\[Sigrid\] ShowMessage: .* / Atenção, guerreiros!", warning);
             string delayed = game.Do("leave Bjorn", "wait 10");
-            Assert.Contains("[Sigrid] ShowMessage: VALHEIM LOCATION RESTORER / A restauração foi adiada", delayed);
+            Assert.Matches(@"\[Sigrid\] ShowMessage: .* / A restauração foi adiada", delayed);
             Assert.DoesNotContain("[Bjorn]", delayed);
         }
 
