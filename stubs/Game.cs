@@ -84,9 +84,8 @@ public class ZDO
 
 public struct SimulationDistance
 {
-    public int m_area, m_distantArea;
-    public bool m_includeDistant;
-    public SimulationDistance(int area, int distantArea, bool includeDistant) { m_area = area; m_distantArea = distantArea; m_includeDistant = includeDistant; }
+    public int m_area;
+    public SimulationDistance(int area, int distantArea, bool includeDistant) { m_area = area; }
 }
 
 public class ZDOMan
@@ -204,7 +203,7 @@ namespace SoftReferenceableAssets
 
 public class ZoneSystem : MonoBehaviour
 {
-    public enum SpawnMode { Full, Client, Ghost }
+    public enum SpawnMode { Full, Ghost }
 
     public class ZoneLocation
     {

@@ -66,7 +66,6 @@ namespace Jotunn.Managers
     {
         private static GameObject s_front;
         public static GUIManager Instance { get; } = new GUIManager();
-        public static bool InputBlocked { get; private set; }
 
         /// <summary>The canvas root that custom panels are built under.</summary>
         public static GameObject CustomGUIFront => s_front ? s_front : s_front = new GameObject("CustomGUIFront", typeof(RectTransform));
@@ -74,15 +73,14 @@ namespace Jotunn.Managers
         public Color ValheimOrange => new Color(1f, 0.631f, 0.235f);
         public Font AveriaSerifBold { get; } = new Font("AveriaSerifBold");
 
-        public static void BlockInput(bool block) => InputBlocked = block;
+        /// <summary>The host has no player controls to hold back while a panel is open.</summary>
+        public static void BlockInput(bool block) { }
 
         private static GameObject Create(string name, Transform parent, Vector2 position, float width, float height)
         {
             GameObject go = new GameObject(name, typeof(RectTransform));
             go.transform.SetParent(parent, false);
-            RectTransform rect = (RectTransform)go.transform;
-            rect.anchoredPosition = position;
-            rect.sizeDelta = new Vector2(width, height);
+            ((RectTransform)go.transform).anchoredPosition = position;
             return go;
         }
 

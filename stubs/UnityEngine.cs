@@ -96,7 +96,7 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None, Escape, Return, Space, Tab,
+        None, Escape,
         F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
         A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z
     }
@@ -180,7 +180,7 @@ namespace UnityEngine
 
     public class RectTransform : Transform
     {
-        public Vector2 anchorMin, anchorMax, offsetMin, offsetMax, anchoredPosition, sizeDelta;
+        public Vector2 anchorMin, anchorMax, offsetMin, offsetMax, anchoredPosition;
     }
 
     public class MonoBehaviour : Component

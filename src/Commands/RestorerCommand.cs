@@ -20,7 +20,7 @@ namespace ValheimLocationRestorer.Commands
             "rescan [id|all] | restore <id> [Complete|Structural|Dungeon|Custom] [classes] [exterior|interior] [force]";
 
         public override string Name => "vlr";
-        public override string Help => "Restauração de locais: estado, lista, histórico, varredura e restauração de locais.";
+        public override string Help => "Locais do mundo: estado, lista, histórico, varredura e restauração.";
 
         public static void Register()
         {
