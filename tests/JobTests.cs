@@ -164,11 +164,16 @@ namespace Tests
             string journal = Path.Combine(game.StateDir, "journal.json");
             for (int i = 0; i < 40 && !(File.Exists(journal) && File.ReadAllText(journal).Contains("Remove")); i++) UnityEngine.Engine.Frame(0.05f);
             game.Dispose();
-            using Game again = new Game(dir: game.Dir);
-            string output = again.Do("wait 15");
+            Game again = new Game(dir: game.Dir);
+            string output = again.Do("move 100 50", "wait 20", "vlr history");
             Assert.Contains("Retomando restauração interrompida de " + Game.Ruin + " (fase 'Remove', tentativa 1)", output);
-            Assert.Contains("(recuperação)", again.Do("wait 5", "vlr history"));
+            Assert.DoesNotContain("(recuperação)", output);
+            Assert.Contains("(recuperação)", again.Do("move 140 60", "wait 65", "vlr history"));
             Assert.Equal(4, Game.Count("stone_wall", 100, 50, 10));
+            Assert.DoesNotContain(Game.Ruin, File.ReadAllText(journal));
+            again.Dispose();
+            using Game third = new Game(dir: game.Dir);
+            Assert.DoesNotContain("Retomando", third.Do("wait 15"));
             Assert.DoesNotContain(Game.Ruin, File.ReadAllText(journal));
         }
 

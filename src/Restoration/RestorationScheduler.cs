@@ -557,10 +557,11 @@ namespace ValheimLocationRestorer.Restoration
                 {
                     Notify(job);
                 }
-                // The requeued entry carries no PreparedJob, so a retry is rebuilt from the record
-                // and plan, keeping the plan's flags and cycle id.
+                // A recovery job is requeued as itself, so the journal entry that it clears is its
+                // own; any other retry is rebuilt from the record and plan, keeping the plan's flags
+                // and cycle id.
                 _queue.Add(new Pending { Record = job.Record, Plan = job.Plan,
-                    NotBefore = Time.time + DeferRetrySeconds });
+                    NotBefore = Time.time + DeferRetrySeconds, PreparedJob = job.Plan.Recovery ? job : null });
                 // Decrementing last means that CompleteCycle, if it is triggered, already sees
                 // this deferral in the summary.
                 if (counted)
