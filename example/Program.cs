@@ -1,6 +1,6 @@
 /*
  * The host's part, as the game and BepInEx would do it: set the config folder, build the stand-in
- * world from a file, start the mod through the loader, and run frames while reading lines from
+ * world from a file or its last save in that folder, start the mod through the loader, and run frames while reading lines from
  * standard input. A line is a host action (what players and the server do) or else a line for the
  * game's console, where the mod's "vlr" command answers.
  */
@@ -22,7 +22,7 @@ namespace Example
         public static void Start(string worldPath, string configPath)
         {
             Paths.ConfigPath = configPath;
-            GameHost.Load(worldPath);
+            GameHost.Load(worldPath, configPath);
             Loader.Start(typeof(Plugin));
         }
 
@@ -53,6 +53,7 @@ namespace Example
                     break;
                 case "click": Click(w); break;
                 case "screen": Screen(); break;
+                case "save": ZNet.instance.Save(false); break;
                 case "quit": GameHost.Quit(); return false;
                 default: Console.instance.TryRunCommand(line.Trim()); break;
             }

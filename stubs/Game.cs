@@ -62,7 +62,7 @@ public class ZDO
     internal Quaternion m_rotation = Quaternion.identity;
     internal long m_owner;
     internal bool m_valid = true;
-    private readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
+    internal readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
 
     public bool IsValid() => m_valid;
     public int GetPrefab() => m_prefab;
@@ -224,7 +224,7 @@ public class ZoneSystem : MonoBehaviour
     public readonly Dictionary<Vector2s, LocationInstance> m_locationInstances = new Dictionary<Vector2s, LocationInstance>();
     /// <summary>Loaded zones, with their terrain roots.</summary>
     private readonly Dictionary<Vector2s, GameObject> m_zones = new Dictionary<Vector2s, GameObject>();
-    private readonly HashSet<Vector2s> m_generatedZones = new HashSet<Vector2s>();
+    internal readonly HashSet<Vector2s> m_generatedZones = new HashSet<Vector2s>();
     /// <summary>How the stand-in world places each instance: yaw and seed by zone.</summary>
     internal readonly Dictionary<Vector2s, (float yaw, int seed)> m_placements = new Dictionary<Vector2s, (float, int)>();
     /// <summary>Zones kept loaded on each side of a player.</summary>
@@ -462,6 +462,7 @@ public class ZNet : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Save(bool sync)
     {
+        GameHost.Save();
         Out.Line("[Jogo] Mundo '" + m_worldName + "' salvo.");
     }
 }

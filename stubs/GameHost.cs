@@ -1,7 +1,8 @@
 /*
  * Stand-in for the game's host side: builds a world from a JSON file (prefabs, locations and where
- * they stand, loose objects, the player, the Hammer's pieces, biomes) and carries out what players
- * and the server do in it, one call per action, while Engine runs the frames.
+ * they stand, loose objects, the player, the Hammer's pieces, biomes), or from the world's last save
+ * where there is one, and carries out what players and the server do in it, one call per action,
+ * while Engine runs the frames.
  */
 using System;
 using System.Collections.Generic;
@@ -67,17 +68,44 @@ public static class GameHost
         public float radius;
     }
 
+    /// <summary>What ZNet.Save keeps of a world: the time, generated zones, placed instances and objects.</summary>
+    private sealed class SaveFile
+    {
+        public double time;
+        public List<Vector2s> zones = new List<Vector2s>(), placed = new List<Vector2s>();
+        public List<SavedObject> objects = new List<SavedObject>();
+    }
+
+    private sealed class SavedObject
+    {
+        public int prefab;
+        public Vector3 position;
+        public Quaternion rotation;
+        public long owner;
+        public List<SavedValue> values = new List<SavedValue>();
+    }
+
+    private sealed class SavedValue
+    {
+        public int key;
+        public string type;
+        public JsonElement value;
+    }
+
+    private static readonly JsonSerializerOptions s_json = new JsonSerializerOptions { IncludeFields = true, PropertyNameCaseInsensitive = true, IgnoreReadOnlyProperties = true };
+    private static string s_savePath;
     private static readonly string[] SystemPrefabs = { "LocationProxy", "_ZoneCtrl", "_TerrainCompiler", "Player" };
     private static long s_nextPeer = 100;
 
-    public static void Load(string path) => LoadJson(File.ReadAllText(path));
-
-    public static void LoadJson(string json)
+    /// <summary>The world's save, one file per world in saveFolder, stands in for its start day, placed instances and objects.</summary>
+    public static void Load(string path, string saveFolder)
     {
         Engine.Quit();
         Player.m_localPlayer = null;
         Console.Commands.Clear();
-        WorldFile world = JsonSerializer.Deserialize<WorldFile>(json, new JsonSerializerOptions { IncludeFields = true, PropertyNameCaseInsensitive = true });
+        WorldFile world = JsonSerializer.Deserialize<WorldFile>(File.ReadAllText(path), s_json);
+        s_savePath = Path.Combine(saveFolder, world.name + "_" + world.uid + ".save.json");
+        SaveFile save = File.Exists(s_savePath) ? JsonSerializer.Deserialize<SaveFile>(File.ReadAllText(s_savePath), s_json) : null;
         ZDOMan.instance = new ZDOMan();
         ZRoutedRpc.instance = new ZRoutedRpc();
         WorldGenerator.instance = new WorldGenerator();
@@ -87,7 +115,7 @@ public static class GameHost
         ZNet.instance.m_worldUid = world.uid;
         ZNet.instance.m_dedicated = world.dedicated;
         EnvMan.instance.m_dayLengthSec = world.dayLength;
-        ZNet.instance.m_netTime = world.startDay * world.dayLength;
+        ZNet.instance.m_netTime = save?.time ?? world.startDay * world.dayLength;
         foreach (BiomeDef biome in world.biomes) WorldGenerator.instance.m_biomes.Add((biome.name, biome.radius));
 
         foreach (string name in SystemPrefabs) world.prefabs.Insert(0, new PrefabDef { name = name });
@@ -158,8 +186,28 @@ public static class GameHost
             zones.m_locationInstances[zone] = new ZoneSystem.LocationInstance { m_location = locations[def.location], m_position = position };
             zones.m_placements[zone] = (def.yaw, def.seed);
         }
-        foreach (InstanceDef def in world.instances.Where(i => i.placed)) zones.Generate(ZoneSystem.GetZone(new Vector3(def.x, 0f, def.z)));
-        foreach (ObjectDef def in world.objects) Create(def.prefab, def.x, def.z, def.creator, def.tamed);
+        if (save == null)
+        {
+            foreach (InstanceDef def in world.instances.Where(i => i.placed)) zones.Generate(ZoneSystem.GetZone(new Vector3(def.x, 0f, def.z)));
+            foreach (ObjectDef def in world.objects) Create(def.prefab, def.x, def.z, def.creator, def.tamed);
+        }
+        else
+        {
+            zones.m_generatedZones.UnionWith(save.zones);
+            foreach (Vector2s zone in save.placed)
+            {
+                ZoneSystem.LocationInstance li = zones.m_locationInstances[zone];
+                li.m_placed = true;
+                zones.m_locationInstances[zone] = li;
+            }
+            foreach (SavedObject o in save.objects)
+            {
+                ZDO zdo = ZDOMan.instance.CreateNewZDO(o.position, o.prefab);
+                zdo.m_rotation = o.rotation;
+                zdo.m_owner = o.owner;
+                foreach (SavedValue v in o.values) zdo.Set(v.key, v.value.Deserialize(Type.GetType(v.type)));
+            }
+        }
 
         if (world.player != null)
         {
@@ -172,6 +220,24 @@ public static class GameHost
         hammer.GetComponent<PieceTable>().m_pieces.AddRange(world.hammer.Select(n => prefabs[n]));
         ObjectDB.instance.m_items.Add(hammer);
         zones.LocationsGenerated = true;
+    }
+
+    /// <summary>ZNet.Save writes the world's state to its save file.</summary>
+    internal static void Save()
+    {
+        ZoneSystem zones = ZoneSystem.instance;
+        SaveFile save = new SaveFile
+        {
+            time = ZNet.instance.m_netTime,
+            zones = zones.m_generatedZones.ToList(),
+            placed = zones.m_locationInstances.Where(l => l.Value.m_placed).Select(l => l.Key).ToList(),
+            objects = ZDOMan.instance.All.Select(o => new SavedObject
+            {
+                prefab = o.m_prefab, position = o.m_position, rotation = o.m_rotation, owner = o.m_owner,
+                values = o.m_values.Select(v => new SavedValue { key = v.Key, type = v.Value.GetType().FullName, value = JsonSerializer.SerializeToElement(v.Value) }).ToList()
+            }).ToList()
+        };
+        File.WriteAllText(s_savePath, JsonSerializer.Serialize(save, s_json));
     }
 
     /// <summary>A location's child: the prefab's components with the same field values.</summary>
