@@ -1,8 +1,8 @@
 /*
  * The host's part, as the game and BepInEx would do it: set the config folder, build the stand-in
- * world from a file or its last save in that folder, start the mod through the loader, and run frames while reading lines from
- * standard input. A line is a host action (what players and the server do) or else a line for the
- * game's console, where the mod's "vlr" command answers.
+ * world from a file or its last save in that folder, start the mod through the loader, and run
+ * frames while reading lines from standard input. A line is a host action (what players and the
+ * server do) or else a line for the game's console, where the mod's "vlr" command answers.
  */
 using System;
 using System.Collections.Generic;
