@@ -80,6 +80,8 @@ namespace BepInEx.Configuration
     public abstract class AcceptableValueBase
     {
         public abstract string ToDescriptionString();
+        /// <summary>The value, or the acceptable value that stands for it.</summary>
+        public abstract object Clamp(object value);
     }
 
     public class AcceptableValueList<T> : AcceptableValueBase
@@ -87,6 +89,7 @@ namespace BepInEx.Configuration
         public T[] AcceptableValues { get; }
         public AcceptableValueList(params T[] values) { AcceptableValues = values; }
         public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues);
+        public override object Clamp(object value) => Array.IndexOf(AcceptableValues, (T)value) >= 0 ? value : AcceptableValues[0];
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
@@ -95,6 +98,7 @@ namespace BepInEx.Configuration
         public T MaxValue { get; }
         public AcceptableValueRange(T min, T max) { MinValue = min; MaxValue = max; }
         public override string ToDescriptionString() => "# Acceptable value range: From " + ConfigFile.Format(MinValue) + " to " + ConfigFile.Format(MaxValue);
+        public override object Clamp(object value) => MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
     }
 
     public class ConfigDescription
@@ -125,11 +129,12 @@ namespace BepInEx.Configuration
         public T Value
         {
             get => _value;
-            set { _value = value; File?.Save(); }
+            set { _value = Clamp(value); File?.Save(); }
         }
 
         public override object BoxedValue => _value;
-        internal void Init(T value) => _value = value;
+        internal void Init(T value) => _value = Clamp(value);
+        private T Clamp(T value) => Description?.AcceptableValues == null ? value : (T)Description.AcceptableValues.Clamp(value);
     }
 
     public struct KeyboardShortcut
@@ -141,8 +146,9 @@ namespace BepInEx.Configuration
     }
 
     /// <summary>
-    /// One .cfg file: values found in it are read when an entry is bound, and the whole file is
-    /// written again after each bind or change.
+    /// One .cfg file: values found in it are read when an entry is bound, a value that can't be
+    /// parsed keeping the default and one outside the acceptable values brought into them, and the
+    /// whole file is written again after each bind or change.
     /// </summary>
     public class ConfigFile
     {
@@ -171,7 +177,7 @@ namespace BepInEx.Configuration
             if (_saved.TryGetValue(section + "\n" + key, out string text))
             {
                 try { value = (T)Parse(text, typeof(T)); }
-                catch (FormatException) { }
+                catch (Exception) { }
             }
             entry.Init(value);
             entry.File = this;
