@@ -13,6 +13,8 @@ namespace Tests
     /// <summary>The pure rules the jobs rest on.</summary>
     public class RuleTests
     {
+        public class DaysDto { public int[] days; }
+
         [Fact]
         public void CategoryRulesTakeTheFirstMatchAndUserRulesWin()
         {
@@ -107,6 +109,7 @@ namespace Tests
             Assert.Equal(-1, back.locations[0].lastRestoredDay);
             Assert.Equal(-3.25f, back.banners[0].z);
             Assert.Equal(1, back.cycle.cycleId);
+            Assert.Equal(new[] { 3, 17 }, MiniJson.Deserialize<DaysDto>(MiniJson.Serialize(new DaysDto { days = new[] { 3, 17 } })).days);
             Assert.Throws<FormatException>(() => MiniJson.Deserialize<WorldStateDto>("{\"worldName\": \"x\"} extra"));
             Assert.Throws<FormatException>(() => MiniJson.Deserialize<WorldStateDto>("{\"worldName\": \"x"));
             Assert.Null(MiniJson.Deserialize<WorldStateDto>("[1, 2]"));

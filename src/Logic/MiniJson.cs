@@ -128,6 +128,9 @@ namespace ValheimLocationRestorer.Logic
             // JSON null gives the default for value types (0, false) and null for references.
             if (node == null)
                 return target.IsValueType ? Activator.CreateInstance(target) : null;
+            // A nullable field holding a value reads it as its underlying type.
+            Type underlying = Nullable.GetUnderlyingType(target);
+            if (underlying != null) return ConvertNode(node, underlying);
 
             if (target == typeof(string))
             {
@@ -174,6 +177,14 @@ namespace ValheimLocationRestorer.Logic
                 if (target == typeof(long)) return ParseInteger(text);
                 if (target == typeof(int)) return (int)ParseInteger(text);
                 return System.Convert.ChangeType(double.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture), target, CultureInfo.InvariantCulture);
+            }
+            if (target.IsArray)
+            {
+                // Read as a list of the element type, then copied into an array of its length.
+                IList items = (IList)ConvertNode(node, typeof(List<>).MakeGenericType(target.GetElementType()));
+                Array array = Array.CreateInstance(target.GetElementType(), items.Count);
+                items.CopyTo(array, 0);
+                return array;
             }
             if (target.IsGenericType && target.GetGenericTypeDefinition() == typeof(List<>))
             {

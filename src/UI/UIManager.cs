@@ -212,6 +212,10 @@ namespace ValheimLocationRestorer.UI
                 Core.Log.Exception("Falha ao criar o painel", ex);
                 if (_panel != null) UnityEngine.Object.Destroy(_panel);
                 _panel = null;
+                _rows.Clear();
+                _categoryButtons.Clear();
+                _modeButtons.Clear();
+                _classButtons.Clear();
                 return false;
             }
         }
