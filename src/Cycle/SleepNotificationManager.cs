@@ -8,7 +8,7 @@ namespace ValheimLocationRestorer.Cycle
 {
     /// <summary>
     /// Textos de aviso antes da dormida e da restauração — 100% configuráveis, sem
-    /// aviso fixo no código (NF-GEN-10 e NF-CYCLE-08). Nunca interrompe o sono.
+    /// aviso fixo no código. Nunca interrompe o sono.
     /// </summary>
     internal sealed class SleepNotificationManager
     {

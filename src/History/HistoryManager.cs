@@ -48,7 +48,7 @@ namespace ValheimLocationRestorer.History
         public void Record(HistoryResult result, string locationId, string locationName, string mode,
             string detail, int removed = 0, int spawned = 0, int duplicates = 0, string requestedBy = null)
         {
-            // NF-HISTORY-01/02: sem histórico temporário; configuração controla falhas/sucessos.
+            // Sem histórico temporário; configuração controla falhas/sucessos.
             if (!_config.EnableHistory.Value) return;
             // Failed, Skipped and Deferred all depend on RecordFailedOperations. Any other result
             // is always recorded.
@@ -99,7 +99,7 @@ namespace ValheimLocationRestorer.History
         {
             // The limit never drops below 10. For example, a setting of 5 still keeps 10 entries.
             int max = Mathf.Max(10, _config.MaximumHistoryEntries.Value);
-            // Remoção antiga antes de gravar — nunca histórico ilimitado (NF-HISTORY-04).
+            // Remoção antiga antes de gravar — nunca histórico ilimitado.
             if (_entries.Count > max) _entries.RemoveRange(max, _entries.Count - max);
         }
 

@@ -65,7 +65,7 @@ namespace ValheimLocationRestorer.Locations
         private readonly Dictionary<int, ObjectInfo> _objects = new Dictionary<int, ObjectInfo>();
         public readonly CategoryRules Rules = new CategoryRules();
 
-        /// <summary>Caminho do arquivo de regras personalizadas (NF-CONFIG-01).</summary>
+        /// <summary>Caminho do arquivo de regras personalizadas.</summary>
         public static string UserRulesPath
         {
             get { return System.IO.Path.Combine(Paths.ConfigPath, "Dorlatra.ValheimLocationRestorer.categories.txt"); }
