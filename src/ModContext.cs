@@ -303,14 +303,14 @@ namespace ValheimLocationRestorer
             sb.AppendLine(Cycle.Describe());
             // The world count is taken before RefreshAllPlaced, and the generated count after it,
             // so it reflects the refreshed placement flags.
-            int worldly = Database.Count;
+            int total = Database.Count;
             Database.RefreshAllPlaced();
             int placed = Database.All.Count(r => r.Placed);
             int eligible = Database.All.Count(r => r.Availability == LocationAvailability.Eligible);
             int protectedCount = Database.All.Count(r => r.Availability == LocationAvailability.Protected);
             int discovered = Discovery.DiscoveredCount;
             sb.AppendLine(string.Format("Locais: {0} no mundo, {1} gerados, {2} descobertos por jogadores, {3} livres, {4} protegidos por bandeira.",
-                worldly, placed, discovered, eligible, protectedCount));
+                total, placed, discovered, eligible, protectedCount));
             sb.AppendLine(Config.OnlyDiscoveredLocations.Value
                 ? string.Format("Lista e ciclo: só os {0} descobertos (chegar a {1:0} m de um local).", discovered, Config.DiscoveryDistance.Value)
                 : string.Format("Lista e ciclo: todos os {0} gerados pelo jogo.", placed));

@@ -124,16 +124,16 @@ namespace ValheimLocationRestorer.Locations
         {
             // A null location returns null and is not cached.
             if (location == null) return null;
-            int defNameHash = GameApi.LocationHash(location);
+            int locationHash = GameApi.LocationHash(location);
             LocationAnalysis cached;
             // The first result for a hash is reused, including an invalid one, until the cache is
             // cleared.
-            if (_locations.TryGetValue(defNameHash, out cached)) return cached;
+            if (_locations.TryGetValue(locationHash, out cached)) return cached;
 
             LocationAnalysis a = new LocationAnalysis
             {
                 PrefabName = location.m_prefabName,
-                LocationHash = defNameHash,
+                LocationHash = locationHash,
                 ExteriorRadius = location.m_exteriorRadius,
                 InteriorRadius = location.m_interiorRadius
             };
@@ -182,7 +182,7 @@ namespace ValheimLocationRestorer.Locations
                 ? LocationCategory.Unclassified
                 : Rules.Classify(a.PrefabName, a.HasInterior, a.HasDungeonGenerator, a.ApplyRandomDamage);
 
-            _locations[defNameHash] = a;
+            _locations[locationHash] = a;
             Log.Debug("Analisado " + a.PrefabName + ": cat=" + a.Category + " interior=" + a.HasInterior
                 + " objs=" + a.OwnedPrefabs.Count + " excluído=" + a.Excluded + " " + a.ExclusionReason);
             return a;

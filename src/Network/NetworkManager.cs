@@ -312,16 +312,16 @@ namespace ValheimLocationRestorer.Network
                 });
             }
 
-            var pkg2 = new ZPackage();
-            pkg2.Write((int)ResponseType.LocationPage);
-            pkg2.Write(response.Page);
-            pkg2.Write(response.TotalPages);
-            pkg2.Write(response.Total);
+            var reply = new ZPackage();
+            reply.Write((int)ResponseType.LocationPage);
+            reply.Write(response.Page);
+            reply.Write(response.TotalPages);
+            reply.Write(response.Total);
             // The row count precedes the rows. OnResponse reads the count first and then exactly
             // that many rows.
-            pkg2.Write(response.Rows.Count);
-            foreach (var row in response.Rows) row.Write(pkg2);
-            SendResponse(from, pkg2);
+            reply.Write(response.Rows.Count);
+            foreach (var row in response.Rows) row.Write(reply);
+            SendResponse(from, reply);
         }
 
         private void HandleHistory(Requester from, int page, ModContext ctx)

@@ -534,7 +534,7 @@ namespace ValheimLocationRestorer.Restoration
             HashSet<ZDOID> queued = new HashSet<ZDOID>();
             // Holds location objects of either region that the plan keeps (wrong region or class);
             // used only as duplicate-collapse input on recovery.
-            List<ZDO> exterior = new List<ZDO>();
+            List<ZDO> kept = new List<ZDO>();
             // Proxies for this location within ProxyDuplicateDistance; proxies for other locations
             // fall through to the continue and are never queued.
             List<ZDO> proxies = new List<ZDO>();
@@ -583,7 +583,7 @@ namespace ValheimLocationRestorer.Restoration
 
                 if (!maskSaysRemove)
                 {
-                    exterior.Add(zdo);
+                    kept.Add(zdo);
                     continue;
                 }
 
@@ -617,7 +617,7 @@ namespace ValheimLocationRestorer.Restoration
             {
                 // Kept objects are listed before candidates, so within a prefab group a kept
                 // object survives and a nearby candidate is queued as its duplicate.
-                List<ZDO> restoreable = new List<ZDO>(exterior);
+                List<ZDO> restoreable = new List<ZDO>(kept);
                 restoreable.AddRange(job.ExteriorCandidates);
                 CollapseDuplicates(job, restoreable, queued);
                 // Candidates queued as duplicates are pruned so TakeTwin can't match them later.
