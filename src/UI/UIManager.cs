@@ -226,12 +226,11 @@ namespace ValheimLocationRestorer.UI
         /// </summary>
         private void AddCategoryButton(Transform root, ref float x, int category, string label)
         {
-            int captured = category;
             var b = Btn(root, x, 98f, 104f, RowHeight, label, () =>
             {
-                _category = captured; _page = 0; _historyTab = false; Request();
+                _category = category; _page = 0; _historyTab = false; Request();
             });
-            SetFontSize(b.gameObject, Rows);
+            SetFontSize(b.gameObject, 12);
             _categoryButtons.Add(new KeyValuePair<int, UnityEngine.UI.Button>(category, b));
             x += 108f;
         }
@@ -250,12 +249,11 @@ namespace ValheimLocationRestorer.UI
             w.Distance = Label(root, 475f, y, 65f, RowHeight, "", 13, Color.white, TextAnchor.MiddleLeft);
             w.State = Label(root, 545f, y, 110f, RowHeight, "", 13, Color.white, TextAnchor.MiddleLeft);
             w.Protection = Label(root, 660f, y, 160f, RowHeight, "", 13, Color.white, TextAnchor.MiddleLeft);
-            w.Line = Label(root, 20f, y, 960f, RowHeight, "", Rows, Color.white, TextAnchor.MiddleLeft);
-            var captured = w;
-            w.View = Btn(root, 825f, y + 2f, 55f, RowHeight - 4f, Texts.Get("view"), () => OnView(captured));
-            w.Restore = Btn(root, 885f, y + 2f, 95f, RowHeight - 4f, Texts.Get("restore"), () => OnSelect(captured));
-            SetFontSize(w.View.gameObject, Rows);
-            SetFontSize(w.Restore.gameObject, Rows);
+            w.Line = Label(root, 20f, y, 960f, RowHeight, "", 12, Color.white, TextAnchor.MiddleLeft);
+            w.View = Btn(root, 825f, y + 2f, 55f, RowHeight - 4f, Texts.Get("view"), () => OnView(w));
+            w.Restore = Btn(root, 885f, y + 2f, 95f, RowHeight - 4f, Texts.Get("restore"), () => OnSelect(w));
+            SetFontSize(w.View.gameObject, 12);
+            SetFontSize(w.Restore.gameObject, 12);
             return w;
         }
 
@@ -277,8 +275,7 @@ namespace ValheimLocationRestorer.UI
             // at 822, just before Confirm at 830.
             foreach (RestorationMode mode in Enum.GetValues(typeof(RestorationMode)))
             {
-                RestorationMode captured = mode;
-                var b = Btn(options, x, y, 120f, RowHeight, ModeLabel(mode), () => { _mode = captured; RefreshOptions(); });
+                var b = Btn(options, x, y, 120f, RowHeight, ModeLabel(mode), () => { _mode = mode; RefreshOptions(); });
                 SetFontSize(b.gameObject, 13);
                 _modeButtons.Add(new KeyValuePair<RestorationMode, UnityEngine.UI.Button>(mode, b));
                 x += 124f;
@@ -303,10 +300,9 @@ namespace ValheimLocationRestorer.UI
                 new KeyValuePair<ElementClass, string>(ElementClass.Other, "cls.other"),
             })
             {
-                ElementClass captured = entry.Key;
                 // XOR flips this class in or out of the custom set.
-                var b = Btn(custom, cx, cy, 108f, 28f, Texts.Get(entry.Value), () => { _customClasses ^= captured; RefreshOptions(); });
-                SetFontSize(b.gameObject, Rows);
+                var b = Btn(custom, cx, cy, 108f, 28f, Texts.Get(entry.Value), () => { _customClasses ^= entry.Key; RefreshOptions(); });
+                SetFontSize(b.gameObject, 12);
                 _classButtons.Add(new KeyValuePair<ElementClass, UnityEngine.UI.Button>(entry.Key, b));
                 // Seven class buttons end at 20 + 7 × 112 = 804, where Exterior starts. Interior
                 // then spans 898 to 988.
@@ -314,8 +310,8 @@ namespace ValheimLocationRestorer.UI
             }
             _exteriorButton = Btn(custom, cx, cy, 90f, 28f, Texts.Get("region.exterior"), () => { _customExterior = !_customExterior; RefreshOptions(); });
             _interiorButton = Btn(custom, cx + 94f, cy, 90f, 28f, Texts.Get("region.interior"), () => { _customInterior = !_customInterior; RefreshOptions(); });
-            SetFontSize(_exteriorButton.gameObject, Rows);
-            SetFontSize(_interiorButton.gameObject, Rows);
+            SetFontSize(_exteriorButton.gameObject, 12);
+            SetFontSize(_interiorButton.gameObject, 12);
             // Nothing is selected yet, so this hides the options row.
             RefreshOptions();
         }
